@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace IxvoTro {
-class MainForm : Form {
+partial class MainForm : Form {
     const string PKG = "ru.melbetia.launcher";
     const string STOCK = "com.adayo.launcher";
     const string REMOTE_APK = "/data/local/tmp/draradex-launcher.apk";
@@ -429,6 +429,7 @@ class MainForm : Form {
         }
         adb.Shell("rm /data/local/tmp/hur.apk");
         if (!r.Contains("Success")) { Log("✖ Android Auto: " + r); return; }
+        TuneAuto(adb, removePkg);
         // The freshly installed client is left disabled. The user turns it on from the head unit's
         // settings.
         adb.Shell("pm disable " + removePkg);

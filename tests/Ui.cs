@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IxvoTro.Tests
+{
+    // Ведёт настоящие окна программы: ищет элементы по тексту, нажимает, крутит очередь сообщений.
+    static class Ui
+    {
+        public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T && match((T)c)) return (T)c;
+                T inner = Find(c, match);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        public static Button Button(Control root, string text)
+        {
+            Button b = Find<Button>(root, x => x.Text.StartsWith(text));
+            Assert.True(b != null, "нет кнопки " + text);
+            return b;
+        }
+
+        public static TextBox Log(Control root)
+        {
+            return Find<TextBox>(root, t => t.Multiline && t.ReadOnly);
+        }
+
+        // Главное окно, как его открывает Program, с адресом стенда вместо адреса магнитолы.
+        public static MainForm Main(string host)
+        {
+            MainForm f = new MainForm();
+            f.Show();
+            Find<TextBox>(f, t => t.Text == "192.168.43.1").Text = host;
+            Pump(100);
+            return f;
+        }
+
+        public static void Pump(int ms)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        public static void WaitFor(Func<bool> done, string what, int ms = 60000)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(sw.ElapsedMilliseconds < ms, "не дождался: " + what);
+                Application.DoEvents(); Thread.Sleep(10);
+            }
+        }
+
+        public static string WaitLog(Control root, string text, int ms = 60000)
+        {
+            TextBox log = Log(root);
+            WaitFor(() => log.Text.Contains(text), text + "\n--- журнал ---\n" + log.Text, ms);
+            return log.Text;
+        }
+
+        // Отвечает на модальные окна из таймера: answer получает окно и говорит, ответил ли он.
+        public static System.Windows.Forms.Timer Answer(Func<Form, bool> answer)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.Modal && answer(f)) return;
+            };
+            t.Start();
+            return t;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds everything (placeholder APKs from stubs/apk embedded) and runs the tests under Xvfb.
+set -o pipefail
+cd "$(dirname "$0")/.." || exit 1
+dotnet build IxvoTro.slnx -p:ApkDir="$PWD/stubs/apk/" || exit 1
+cd tests/bin/Debug/net48 && xvfb-run -a mono xunit.console.exe IxvoTro.Tests.dll -parallel none
