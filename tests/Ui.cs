@@ -49,12 +49,12 @@ namespace IxvoTro.Tests
             while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
         }
 
-        public static void WaitFor(Func<bool> done, string what, int ms = 60000)
+        public static void WaitFor(Func<bool> done, string what, int ms = 60000, Func<string> seen = null)
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(sw.ElapsedMilliseconds < ms, "не дождался: " + what);
+                Assert.True(sw.ElapsedMilliseconds < ms, "не дождался: " + what + (seen == null ? "" : "\n" + seen()));
                 Application.DoEvents(); Thread.Sleep(10);
             }
         }
@@ -62,12 +62,12 @@ namespace IxvoTro.Tests
         public static string WaitLog(Control root, string text, int ms = 60000)
         {
             TextBox log = Log(root);
-            WaitFor(() => log.Text.Contains(text), text + "\n--- журнал ---\n" + log.Text, ms);
+            WaitFor(() => log.Text.Contains(text), text, ms, () => "--- журнал ---\n" + log.Text);
             return log.Text;
         }
 
         // Отвечает на модальные окна из таймера: answer получает окно и говорит, ответил ли он.
-        public static System.Windows.Forms.Timer Answer(Func<Form, bool> answer)
+        public static IDisposable Answer(Func<Form, bool> answer)
         {
             var t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += delegate

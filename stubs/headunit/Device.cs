@@ -63,7 +63,11 @@ namespace HeadUnit
                 if (line.StartsWith("#") || eq < 0) continue;
                 string k = line.Substring(0, eq), v = line.Substring(eq + 1);
                 if (k.StartsWith("system.") || k.StartsWith("global.")) settings[k] = v;
-                else if (k.StartsWith("partition.")) totalKb[k.Substring(10)] = long.Parse(v);
+                else if (k.StartsWith("partition."))
+                {
+                    // An empty size leaves the partition out of df.
+                    if (v.Length > 0) totalKb[k.Substring(10)] = long.Parse(v); else totalKb.Remove(k.Substring(10));
+                }
                 else if (k.StartsWith("decoder.")) decoder[k.Substring(8)] = v;
                 else if (k.StartsWith("file.")) files.Add(new KeyValuePair<string, long>(k.Substring(5), long.Parse(v)));
                 else if (k.StartsWith("package."))
@@ -269,7 +273,7 @@ namespace HeadUnit
         string Df()
         {
             var lines = new List<string>();
-            foreach (string p in Partitions)
+            foreach (string p in Partitions.Where(totalKb.ContainsKey))
             {
                 long total = totalKb[p], used = (Bytes(Host(p)) + 1023) / 1024;
                 lines.Add(p + ": " + total + "K total, " + used + "K used, " + Math.Max(0, total - used) + "K available (block size 4096)");

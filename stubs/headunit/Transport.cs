@@ -150,8 +150,9 @@ namespace HeadUnit
                 if (cmd == OKAY) c.Okay.Set();
                 else if (cmd == WRTE)
                 {
-                    lock (c.Inbox) { c.Inbox.Enqueue(data); Monitor.PulseAll(c.Inbox); }
+                    // Ready for more as soon as it is queued, as adbd does, before the service reads it.
                     Send(OKAY, c.Local, c.Remote, null);
+                    lock (c.Inbox) { c.Inbox.Enqueue(data); Monitor.PulseAll(c.Inbox); }
                 }
                 else if (cmd == CLSE) Drop(c);
             }
