@@ -78,5 +78,30 @@ namespace IxvoTro.Tests
             t.Start();
             return t;
         }
+        // Opens a modal dialog with its button and runs script on it from a timer inside the
+        // dialog's own loop; the dialog is closed afterwards and a failure comes back here.
+        public static void InDialog(Button opener, string title, Action<Form> script)
+        {
+            Exception failure = null;
+            bool ran = false;
+            using (var t = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                t.Tick += delegate
+                {
+                    Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Text == title);
+                    if (d == null) return;
+                    t.Stop();
+                    ran = true;
+                    try { script(d); } catch (Exception ex) { failure = ex; }
+                    // A question on closing (recording still on) gets «Нет».
+                    using (Answer(m => { if (m == d) return false; m.DialogResult = DialogResult.No; return true; }))
+                        if (!d.IsDisposed) d.Close();
+                };
+                t.Start();
+                opener.PerformClick();
+            }
+            if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+            Assert.True(ran, "окно «" + title + "» не открылось");
+        }
     }
 }

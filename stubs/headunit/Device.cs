@@ -56,6 +56,7 @@ namespace HeadUnit
             Run("chmod", "755 " + Host("/system/bin/ls"));
 
             var files = new List<KeyValuePair<string, long>>();
+            bool busybox = false;
             foreach (string raw in File.ReadAllLines(profile))
             {
                 string line = raw.Trim();
@@ -80,9 +81,10 @@ namespace HeadUnit
                     AddUser(p);
                     packages[p.Name] = p;
                 }
-                else if (k == "busybox") { if (v == "1") File.Copy("/bin/busybox", Host("/system/xbin/busybox")); }
+                else if (k == "busybox") busybox = v == "1";
                 else props[k] = v;
             }
+            if (busybox) File.Copy("/bin/busybox", Host("/system/xbin/busybox"));
             foreach (var f in files)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Host(f.Key)));
