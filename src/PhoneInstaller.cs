@@ -57,7 +57,7 @@ namespace IxvoTro {
             bool signed = false, keySent = false;
             while (true) {
                 Msg m;
-                try { m = ReadRaw(); } catch (IOException) when (keySent) { Denied(); throw; }
+                try { m = ReadRaw(); } catch (IOException) when (keySent) { throw Denied(); }
                 if (m.Cmd == CNXN) { maxData = (int)Math.Min(m.Arg1, 256 * 1024); return; }
                 if (m.Cmd != AUTH || m.Arg0 != 1) continue;
                 RSACryptoServiceProvider key = Key();
@@ -70,12 +70,12 @@ namespace IxvoTro {
                     Send(AUTH, 3, 0, Encoding.ASCII.GetBytes(PublicKey(key.ExportParameters(false)) + " "
                         + Environment.UserName + "@" + Environment.MachineName + "\0"));
                     tcp.ReceiveTimeout = AllowWaitMs;
-                } else Denied();
+                } else throw Denied();
             }
         }
 
-        static void Denied() {
-            throw new AdbException("Магнитола не разрешила подключение. На её экране в запросе «Разрешить отладку по USB?» " +
+        static AdbException Denied() {
+            return new AdbException("Магнитола не разрешила подключение. На её экране в запросе «Разрешить отладку по USB?» " +
                                    "отметьте «Всегда разрешать с этого компьютера», нажмите «ОК» и повторите.");
         }
 
@@ -220,9 +220,7 @@ namespace IxvoTro {
             while (s.Pending.Length < n) {
                 byte[] d = Recv(s);
                 if (d == null) throw Broken(new EndOfStreamException("поток закрыт"));
-                byte[] all = new byte[s.Pending.Length + d.Length];
-                s.Pending.CopyTo(all, 0); d.CopyTo(all, s.Pending.Length);
-                s.Pending = all;
+                Keep(s, d);
             }
             byte[] r = new byte[n];
             Buffer.BlockCopy(s.Pending, 0, r, 0, n);
@@ -232,7 +230,13 @@ namespace IxvoTro {
             return r;
         }
 
-        // Каждый WRTE ждёт своего OKAY.
+        static void Keep(Channel s, byte[] d) {
+            byte[] all = new byte[s.Pending.Length + d.Length];
+            s.Pending.CopyTo(all, 0); d.CopyTo(all, s.Pending.Length);
+            s.Pending = all;
+        }
+
+        // Каждый WRTE ждёт своего OKAY; данные, пришедшие тем временем, откладываются.
         void Write(Channel s, byte[] data) {
             for (int off = 0; off < data.Length; off += maxData) {
                 byte[] part = new byte[Math.Min(maxData, data.Length - off)];
@@ -242,6 +246,7 @@ namespace IxvoTro {
                     Msg m = Read();
                     if (m.Arg1 != s.Local) continue;
                     if (m.Cmd == OKAY) break;
+                    if (m.Cmd == WRTE) { Send(OKAY, s.Local, s.Remote, null); Keep(s, m.Data); }
                     if (m.Cmd == CLSE) throw Broken(new EndOfStreamException("поток закрыт магнитолой"));
                 }
             }
