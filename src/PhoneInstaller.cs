@@ -55,12 +55,13 @@ namespace IxvoTro {
         void Handshake() {
             Send(CNXN, 0x01000000, 4096, Encoding.ASCII.GetBytes("host::\0"));
             bool signed = false, keySent = false;
+            RSACryptoServiceProvider key = null;
             while (true) {
                 Msg m;
                 try { m = ReadRaw(); } catch (IOException) when (keySent) { throw Denied(); }
                 if (m.Cmd == CNXN) { maxData = (int)Math.Min(m.Arg1, 256 * 1024); return; }
                 if (m.Cmd != AUTH || m.Arg0 != 1) continue;
-                RSACryptoServiceProvider key = Key();
+                if (key == null) key = Key();
                 if (!signed) {
                     signed = true;
                     Send(AUTH, 2, 0, key.SignHash(m.Data, CryptoConfig.MapNameToOID("SHA1")));
