@@ -104,6 +104,9 @@ namespace IxvoTro {
                 if (recording && MessageBox.Show(this, "Запись идёт. Сохранить логи перед закрытием?", "DraraDex",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) Stop();
                 stopReq = true;
+                // Declined, Stop never runs, so the live log is closed here.
+                if (recording) try { lock (logFile) logFile.Close(); } catch { }
+                uiTimer.Dispose();
             };
             // The layout above is in 96-DPI pixels, and Dpi mode scales it to the screen's DPI.
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -127,6 +130,9 @@ namespace IxvoTro {
             if (IsHandleCreated) BeginInvoke((MethodInvoker)(() => marks.AppendText(s + Environment.NewLine)));
         }
 
+        // Like Note, for a window that may close while a thread still works.
+        private void Ui(MethodInvoker a) { try { BeginInvoke(a); } catch (InvalidOperationException) { } }
+
         private void Start() {
             startBtn.Enabled = false;
             state.Text = "подключаюсь…"; state.ForeColor = TEXT2;
@@ -136,16 +142,18 @@ namespace IxvoTro {
                 try {
                     using (var adb = Adb.Connect(host, 5555, 5000)) Snap(adb, "before");
                 } catch (Exception ex) {
-                    BeginInvoke((MethodInvoker)(() => { state.Text = "✖ " + ex.Message; state.ForeColor = BAD; startBtn.Enabled = true; }));
+                    Ui((MethodInvoker)(() => { state.Text = "✖ " + ex.Message; state.ForeColor = BAD; startBtn.Enabled = true; }));
                     return;
                 }
+                // Closed while connecting: recording never begins.
+                if (IsDisposed) return;
                 // The log file is created before recording becomes true, so Stop never finds
                 // recording set with no file.
                 logFile = new FileStream(Path.Combine(dir, "logcat_live.txt"), FileMode.Create);
                 // A previous Stop leaves stopReq true, which would end the new stream loop at
                 // once, so it is cleared here.
                 started = DateTime.Now; bytes = 0; stopReq = false; recording = true;
-                BeginInvoke((MethodInvoker)(() => { state.ForeColor = OK; stopBtn.Enabled = true; foreach (var b in stepBtns) b.Enabled = true; }));
+                Ui((MethodInvoker)(() => { state.ForeColor = OK; stopBtn.Enabled = true; foreach (var b in stepBtns) b.Enabled = true; }));
                 Note(DateTime.Now.ToString("HH:mm:ss") + "  запись начата");
                 streamThread = new Thread(Stream) { IsBackground = true };
                 streamThread.Start();
@@ -225,11 +233,12 @@ namespace IxvoTro {
                 foreach (var name in list.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
                     var f = name.Trim();
                     var l = f.ToLowerInvariant();
-                    // Only .txt/.log names without those credential-like substrings pass. A slash,
+                    // Only .txt/.log names without those credential-like substrings pass. A slash or backslash,
                     // space or quote also rejects the name, so it fits inside the single-quoted
                     // cat path and stays a plain file name within dir.
                     if ((l.EndsWith(".txt") || l.EndsWith(".log")) && !l.Contains("lic") && !l.Contains("key") && !l.Contains("secret")
                         && !l.Contains("token") && !l.Contains("pass") && !l.Contains("cred")
+                        && f.IndexOf('\\') < 0
                         && f.IndexOf('/') < 0 && f.IndexOf(' ') < 0 && f.IndexOf('\'') < 0 && f.IndexOf('"') < 0)
                         File.WriteAllText(Path.Combine(dir, tag + "_app_" + f), adb.Shell("cat '/sdcard/DraraDex/" + f + "'"), Encoding.UTF8);
                 }

@@ -520,7 +520,7 @@ partial class MainForm : Form {
                             // read.
                             Thread.Sleep(1500);
                             string state = adb.Shell("cat /sdcard/DraraDex/license_state.txt 2>/dev/null");
-                            dlg.BeginInvoke(new MethodInvoker(delegate() {
+                            Ui(dlg, new MethodInvoker(delegate() {
                                 // A state beginning with "PRO" means activated. Otherwise only the
                                 // text before the first '|' is shown.
                                 bool ok = state.StartsWith("PRO");
@@ -528,7 +528,7 @@ partial class MainForm : Form {
                                 st.Text = ok ? "✔ Лицензия активирована (PRO)." : "Состояние: " + (state.Length > 0 ? state.Split('|')[0] : "не удалось прочитать") + ". Проверьте ключ.";
                             }));
                         }
-                    } catch (Exception ex) { dlg.BeginInvoke(new MethodInvoker(delegate() { st.ForeColor = BAD; st.Text = "✖ " + ex.Message; })); }
+                    } catch (Exception ex) { Ui(dlg, new MethodInvoker(delegate() { st.ForeColor = BAD; st.Text = "✖ " + ex.Message; })); }
                 }) { IsBackground = true }.Start();
             };
             new Thread(delegate () {
@@ -539,9 +539,9 @@ partial class MainForm : Form {
                         // once should write the file, and it is re-read once after 1.5 s.
                         if (c.Length < 8) { adb.Shell("am start -n " + PKG + "/.MainActivity"); Thread.Sleep(1500); c = adb.Shell("cat /sdcard/DraraDex/device_code.txt 2>/dev/null").Trim(); }
                         dev[0] = c;
-                        dlg.BeginInvoke(new MethodInvoker(delegate() { code.Text = "Код устройства: " + (c.Length >= 8 ? c : "лаунчер не установлен — сначала «Установить»"); }));
+                        Ui(dlg, new MethodInvoker(delegate() { code.Text = "Код устройства: " + (c.Length >= 8 ? c : "лаунчер не установлен — сначала «Установить»"); }));
                     }
-                } catch (Exception ex) { dlg.BeginInvoke(new MethodInvoker(delegate() { code.Text = "Код устройства: нет связи (" + ex.Message + ")"; })); }
+                } catch (Exception ex) { Ui(dlg, new MethodInvoker(delegate() { code.Text = "Код устройства: нет связи (" + ex.Message + ")"; })); }
             }) { IsBackground = true }.Start();
             dlg.ShowDialog(this);
         }
@@ -580,6 +580,8 @@ partial class MainForm : Form {
     // ---------- служебное ----------
 
     void Ui(MethodInvoker a) { if (IsHandleCreated) BeginInvoke(a); }
+    // A dialog may be closed while its thread waits on the unit; its late answer is then dropped.
+    void Ui(Control c, MethodInvoker a) { try { c.BeginInvoke(a); } catch (InvalidOperationException) { } }
 
     void Log(string s) { Ui(delegate () { logBox.AppendText(s + Environment.NewLine); }); }
     /// <summary>

@@ -143,6 +143,16 @@ namespace IxvoTro.Tests
                     });
                 Ui.WaitFor(() => File.Exists(zip2), "архив после закрытия", 30000);
                 File.Delete(zip2);
+
+                // Closed while it still connects: recording never starts and the program runs on.
+                using (var f = Ui.Main(u.Host))
+                {
+                    Ui.InDialog(Ui.Button(f, "Собрать логи авто…"), "DraraDex — сбор логов автомобиля", d => Ui.Button(d, "● Начать запись").PerformClick());
+                    Ui.Pump(4000);
+                    string dir = new DirectoryInfo(Path.GetTempPath()).GetDirectories("DraraDex-logs-*").OrderBy(x => x.CreationTime).Last().FullName;
+                    Assert.True(File.Exists(Path.Combine(dir, "before_getprop.txt")));
+                    Assert.False(File.Exists(Path.Combine(dir, "logcat_live.txt")));
+                }
             }
             finally { u.Dispose(); }
         }
@@ -177,12 +187,21 @@ namespace IxvoTro.Tests
 
             using (var u = new Unit("127.0.0.35"))
             using (var f = Ui.Main(u.Host))
+            {
                 Ui.InDialog(Ui.Button(f, "Лицензия…"), "Лицензия DraraDex", d =>
                 {
                     Label code = Ui.Find<Label>(d, l => l.Text.StartsWith("Код устройства:"));
                     Ui.WaitFor(() => !code.Text.EndsWith("читаю…"), "код устройства");
                     Assert.Equal("Код устройства: лаунчер не установлен — сначала «Установить»", code.Text);
                 });
+                // Closed before the unit answers (both waits take 1.5 s): the program runs on.
+                Ui.InDialog(Ui.Button(f, "Лицензия…"), "Лицензия DraraDex", d =>
+                {
+                    Ui.Find<TextBox>(d, t => t.Multiline).Text = "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF";
+                    Ui.Button(d, "Активировать").PerformClick();
+                });
+                Ui.Pump(3000);
+            }
         }
     }
 }
