@@ -139,10 +139,9 @@ namespace IxvoTro {
                 try { ready = tcp.Client.Poll(500 * 1000, SelectMode.SelectRead); }
                 catch (Exception ex) { throw Broken(ex); }
                 if (!ready) continue;
-                Msg m = Read();
-                if (m.Arg1 != s.Local) continue;
-                if (m.Cmd == WRTE) { Send(OKAY, s.Local, s.Remote, null); onData(m.Data); }
-                else if (m.Cmd == CLSE) { Send(CLSE, s.Local, s.Remote, null); return; }
+                byte[] d = Recv(s);
+                if (d == null) return;
+                onData(d);
             }
         }
 
