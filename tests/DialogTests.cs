@@ -79,14 +79,16 @@ namespace IxvoTro.Tests
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             Directory.CreateDirectory(desktop);
             DateTime opened = DateTime.Now.AddSeconds(-1);
+            // The folder of the wizard opened last.
+            Func<DirectoryInfo> newest = () => new DirectoryInfo(Path.GetTempPath()).GetDirectories("DraraDex-logs-*")
+                                                   .Where(x => x.CreationTime >= opened).OrderBy(x => x.CreationTime).Last();
             var u = new Unit("127.0.0.33", "file./sdcard/DraraDex/license_key.txt=20");
             try
             {
                 using (var f = Ui.Main(u.Host))
                     Ui.InDialog(Ui.Button(f, "Собрать логи авто…"), "DraraDex — сбор логов автомобиля", d =>
                     {
-                        string dir = new DirectoryInfo(Path.GetTempPath()).GetDirectories("DraraDex-logs-*")
-                                         .Where(x => x.CreationTime >= opened).OrderBy(x => x.CreationTime).Last().FullName;
+                        string dir = newest().FullName;
                         TextBox marks = Ui.Find<TextBox>(d, t => t.Multiline);
                         Ui.Button(d, "● Начать запись").PerformClick();
                         Ui.WaitFor(() => marks.Text.Contains("запись начата"), "запись");
@@ -136,8 +138,7 @@ namespace IxvoTro.Tests
                     {
                         Ui.Button(d, "● Начать запись").PerformClick();
                         Ui.WaitFor(() => Ui.Find<TextBox>(d, t => t.Multiline).Text.Contains("запись начата"), "запись");
-                        zip2 = Path.Combine(desktop, new DirectoryInfo(Path.GetTempPath()).GetDirectories("DraraDex-logs-*")
-                                                         .OrderBy(x => x.CreationTime).Last().Name + ".zip");
+                        zip2 = Path.Combine(desktop, newest().Name + ".zip");
                         using (Ui.Answer(m => { if (!m.Text.StartsWith("DraraDex") || m == d) return false; m.DialogResult = DialogResult.Yes; return true; }))
                             d.Close();
                     });
@@ -149,7 +150,7 @@ namespace IxvoTro.Tests
                 {
                     Ui.InDialog(Ui.Button(f, "Собрать логи авто…"), "DraraDex — сбор логов автомобиля", d => Ui.Button(d, "● Начать запись").PerformClick());
                     Ui.Pump(4000);
-                    string dir = new DirectoryInfo(Path.GetTempPath()).GetDirectories("DraraDex-logs-*").OrderBy(x => x.CreationTime).Last().FullName;
+                    string dir = newest().FullName;
                     Assert.True(File.Exists(Path.Combine(dir, "before_getprop.txt")));
                     Assert.False(File.Exists(Path.Combine(dir, "logcat_live.txt")));
                 }
