@@ -142,7 +142,7 @@ namespace IxvoTro {
                 try {
                     using (var adb = Adb.Connect(host, 5555, 5000)) Snap(adb, "before");
                 } catch (Exception ex) {
-                    Ui((MethodInvoker)(() => { state.Text = "✖ " + ex.Message; state.ForeColor = BAD; startBtn.Enabled = true; }));
+                    Ui(() => { state.Text = "✖ " + ex.Message; state.ForeColor = BAD; startBtn.Enabled = true; });
                     return;
                 }
                 // Closed while connecting: recording never begins.
@@ -153,7 +153,7 @@ namespace IxvoTro {
                 // A previous Stop leaves stopReq true, which would end the new stream loop at
                 // once, so it is cleared here.
                 started = DateTime.Now; bytes = 0; stopReq = false; recording = true;
-                Ui((MethodInvoker)(() => { state.ForeColor = OK; stopBtn.Enabled = true; foreach (var b in stepBtns) b.Enabled = true; }));
+                Ui(() => { state.ForeColor = OK; stopBtn.Enabled = true; foreach (var b in stepBtns) b.Enabled = true; });
                 Note(DateTime.Now.ToString("HH:mm:ss") + "  запись начата");
                 streamThread = new Thread(Stream) { IsBackground = true };
                 streamThread.Start();

@@ -520,15 +520,15 @@ partial class MainForm : Form {
                             // read.
                             Thread.Sleep(1500);
                             string state = adb.Shell("cat /sdcard/DraraDex/license_state.txt 2>/dev/null");
-                            Ui(dlg, new MethodInvoker(delegate() {
+                            Ui(dlg, delegate () {
                                 // A state beginning with "PRO" means activated. Otherwise only the
                                 // text before the first '|' is shown.
                                 bool ok = state.StartsWith("PRO");
                                 st.ForeColor = ok ? OK : BAD;
                                 st.Text = ok ? "✔ Лицензия активирована (PRO)." : "Состояние: " + (state.Length > 0 ? state.Split('|')[0] : "не удалось прочитать") + ". Проверьте ключ.";
-                            }));
+                            });
                         }
-                    } catch (Exception ex) { Ui(dlg, new MethodInvoker(delegate() { st.ForeColor = BAD; st.Text = "✖ " + ex.Message; })); }
+                    } catch (Exception ex) { Ui(dlg, delegate () { st.ForeColor = BAD; st.Text = "✖ " + ex.Message; }); }
                 }) { IsBackground = true }.Start();
             };
             new Thread(delegate () {
@@ -539,9 +539,9 @@ partial class MainForm : Form {
                         // once should write the file, and it is re-read once after 1.5 s.
                         if (c.Length < 8) { adb.Shell("am start -n " + PKG + "/.MainActivity"); Thread.Sleep(1500); c = adb.Shell("cat /sdcard/DraraDex/device_code.txt 2>/dev/null").Trim(); }
                         dev[0] = c;
-                        Ui(dlg, new MethodInvoker(delegate() { code.Text = "Код устройства: " + (c.Length >= 8 ? c : "лаунчер не установлен — сначала «Установить»"); }));
+                        Ui(dlg, delegate () { code.Text = "Код устройства: " + (c.Length >= 8 ? c : "лаунчер не установлен — сначала «Установить»"); });
                     }
-                } catch (Exception ex) { Ui(dlg, new MethodInvoker(delegate() { code.Text = "Код устройства: нет связи (" + ex.Message + ")"; })); }
+                } catch (Exception ex) { Ui(dlg, delegate () { code.Text = "Код устройства: нет связи (" + ex.Message + ")"; }); }
             }) { IsBackground = true }.Start();
             dlg.ShowDialog(this);
         }
