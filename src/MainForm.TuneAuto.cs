@@ -1,6 +1,8 @@
 using System;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace IxvoTro
 {
@@ -40,7 +42,7 @@ namespace IxvoTro
 
             // HeadUnit Revived хранит настройки в XML — читаем, меняем нужное, пишем обратно
             string xml = adb.Shell("cat " + file + " 2>/dev/null");
-            var doc = new System.Xml.XmlDocument();
+            var doc = new XmlDocument();
             try
             {
                 if (xml.Contains("<map")) doc.LoadXml(xml.Substring(xml.IndexOf("<")));
@@ -60,7 +62,7 @@ namespace IxvoTro
             SetPref(doc, "int", "pixel-aspect-ratio-e4", "10000");
 
             string text = "<?xml version='1.0' encoding='utf-8' standalone='yes' ?>\n" + doc.DocumentElement.OuterXml;
-            adb.Push(System.Text.Encoding.UTF8.GetBytes(text), "/data/local/tmp/hur_settings.xml", null);
+            adb.Push(Encoding.UTF8.GetBytes(text), "/data/local/tmp/hur_settings.xml", null);
             // папка и файл принадлежат приложению — возвращаем им владельца и права
             adb.Shell("mkdir " + dir + " 2>/dev/null; cat /data/local/tmp/hur_settings.xml > " + file
                       + "; rm /data/local/tmp/hur_settings.xml"
@@ -72,12 +74,12 @@ namespace IxvoTro
 
         const string PKG_DATA = "/data/data/ru.melbetia.launcher";
 
-        static void SetPref(System.Xml.XmlDocument doc, string type, string name, string value)
+        static void SetPref(XmlDocument doc, string type, string name, string value)
         {
-            System.Xml.XmlElement root = doc.DocumentElement;
-            System.Xml.XmlElement el = null;
-            foreach (System.Xml.XmlNode n in root.ChildNodes)
-                if (n is System.Xml.XmlElement && ((System.Xml.XmlElement)n).GetAttribute("name") == name) { el = (System.Xml.XmlElement)n; break; }
+            XmlElement root = doc.DocumentElement;
+            XmlElement el = null;
+            foreach (XmlNode n in root.ChildNodes)
+                if (n is XmlElement e && e.GetAttribute("name") == name) { el = e; break; }
             if (el != null && el.Name != type) { root.RemoveChild(el); el = null; }
             if (el == null) { el = doc.CreateElement(type); el.SetAttribute("name", name); root.AppendChild(el); }
             if (type == "string") { el.RemoveAttribute("value"); el.InnerText = value; }
