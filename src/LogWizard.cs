@@ -195,12 +195,11 @@ namespace IxvoTro {
         }
 
         private void Mark(string text) {
-            var now = DateTime.Now;
-            var who = now.ToString("HH:mm:ss.fff");
+            var stamp = DateTime.Now.ToString("HH:mm:ss.fff");
             // Milliseconds are kept so marks can be lined up against logcat threadtime stamps. The
             // on-screen note keeps only HH:mm:ss.
-            lock (markLog) markLog.AppendLine(now.ToString("HH:mm:ss.fff") + "\t" + text);
-            Note(who.Substring(0, 8) + "  ✓ " + text);
+            lock (markLog) markLog.AppendLine(stamp + "\t" + text);
+            Note(stamp.Substring(0, 8) + "  ✓ " + text);
             // Also log it on the radio, so the marks appear in its logcat.
             string safe = "'" + text.Replace("'", "'\\''") + "'";
             // Each mark goes out on its own thread and connection, so a click never waits on the

@@ -50,9 +50,9 @@ partial class MainForm : Form {
         StartPosition = FormStartPosition.CenterScreen; ClientSize = new Size(760, 728);
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
 
-        Label title = L("DraraDex Лаунчер", 20, FontStyle.Bold, TEXT, 24, 18, 500, 40);
-        Label sub = L("Установка своего лаунчера на штатную магнитолу ADAYO и возврат штатного",
-                      10, FontStyle.Regular, TEXT2, 26, 58, 700, 22);
+        L("DraraDex Лаунчер", 20, FontStyle.Bold, TEXT, 24, 18, 500, 40);
+        L("Установка своего лаунчера на штатную магнитолу ADAYO и возврат штатного",
+          10, FontStyle.Regular, TEXT2, 26, 58, 700, 22);
 
         Label steps = new Label {
             Text = "1.  Включите зажигание (машина в ACC или Ready).\n" +
@@ -63,14 +63,14 @@ partial class MainForm : Form {
             Padding = new Padding(14, 10, 10, 10)
         };
 
-        Label ipLabel = L("Адрес магнитолы", 9, FontStyle.Regular, TEXT2, 26, 200, 140, 20);
+        L("Адрес магнитолы", 9, FontStyle.Regular, TEXT2, 26, 200, 140, 20);
         ipBox = new TextBox { Text = "192.168.43.1", Location = new Point(170, 197), Size = new Size(160, 26),
                               BackColor = CARD, ForeColor = TEXT, BorderStyle = BorderStyle.FixedSingle };
         Controls.Add(ipBox);
         statusDot = L("●", 12, FontStyle.Regular, TEXT2, 350, 196, 22, 24);
         statusText = L("не проверено", 10, FontStyle.Regular, TEXT2, 372, 199, 360, 22);
 
-        Label vehLabel = L("Автомобиль", 9, FontStyle.Regular, TEXT2, 26, 240, 140, 20);
+        L("Автомобиль", 9, FontStyle.Regular, TEXT2, 26, 240, 140, 20);
         evRadio = new RadioButton { Text = "Электромобиль", Checked = true, Location = new Point(170, 236),
                                     Size = new Size(170, 26), ForeColor = TEXT, BackColor = BG };
         petrolRadio = new RadioButton { Text = "Бензиновый", Location = new Point(350, 236),
