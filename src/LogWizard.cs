@@ -155,13 +155,13 @@ namespace IxvoTro {
                 started = DateTime.Now; bytes = 0; stopReq = false; recording = true;
                 Ui(() => { state.ForeColor = OK; stopBtn.Enabled = true; foreach (var b in stepBtns) b.Enabled = true; });
                 Note(DateTime.Now.ToString("HH:mm:ss") + "  запись начата");
-                streamThread = new Thread(Stream) { IsBackground = true };
+                streamThread = new Thread(StreamLogcat) { IsBackground = true };
                 streamThread.Start();
             }) { IsBackground = true }.Start();
         }
 
         // Logcat stream that survives reboots and Wi-Fi drops: reconnect until the user presses stop.
-        private void Stream() {
+        private void StreamLogcat() {
             // gen counts attempts. From the second connection on, a marker line goes into the log
             // so gaps caused by drops can be told apart.
             int gen = 0;

@@ -29,8 +29,8 @@ namespace IxvoTro
                     + " к/с, 1080p " + Val(rep, "fps1080") + " к/с");
             }
             else Log("  тест не завершился — ставлю безопасные 720p / 30 к/с");
-            string[] nm = { "Авто", "480p", "720p", "1080p" };
-            Log("  выбрано: " + nm[Math.Max(0, Math.Min(3, res))] + ", " + fps + " к/с, DPI " + dpi + ", H.264, Surface");
+            string[] resNames = { "Авто", "480p", "720p", "1080p" };
+            Log("  выбрано: " + resNames[Math.Max(0, Math.Min(3, res))] + ", " + fps + " к/с, DPI " + dpi + ", H.264, Surface");
 
             adb.Shell("am force-stop " + aaPkg);
             string ls = adb.Shell("ls -ld /data/data/" + aaPkg);

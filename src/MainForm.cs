@@ -272,9 +272,9 @@ partial class MainForm : Form {
         // Without a /data line in df output no verdict is possible, so the check stops here.
         if (data == null) { Log("   Не удалось разобрать ответ магнитолы — свободное место нужно смотреть вручную."); Progress(100); return; }
         // The APK size goes in as whole KB, or 0 when no APK is loaded.
-        SpaceVerdict v2 = StorageTools.InstallVerdict(data, apk == null ? 0 : apk.Length / 1024);
-        Log((v2.Ok ? "✔ " : "✖ ") + v2.Message);
-        if (!v2.Ok) Log("   Нажмите «Очистка…»: она найдёт временные файлы и кэши и безопасно удалит их.");
+        SpaceVerdict spaceVerdict = StorageTools.InstallVerdict(data, apk == null ? 0 : apk.Length / 1024);
+        Log((spaceVerdict.Ok ? "✔ " : "✖ ") + spaceVerdict.Message);
+        if (!spaceVerdict.Ok) Log("   Нажмите «Очистка…»: она найдёт временные файлы и кэши и безопасно удалит их.");
         Progress(100);
     }
 
@@ -500,9 +500,9 @@ partial class MainForm : Form {
             dlg.Controls.Add(act); dlg.Controls.Add(copy); dlg.Controls.Add(close);
             // This is a one-slot array so the reader thread and the copy button share the code. It
             // stays null until read, and copying does nothing then.
-            string[] dev = new string[1];
+            string[] devCode = new string[1];
             close.Click += delegate { dlg.Close(); };
-            copy.Click += delegate { if (dev[0] != null) try { Clipboard.SetText(dev[0]); } catch {} };
+            copy.Click += delegate { if (devCode[0] != null) try { Clipboard.SetText(devCode[0]); } catch {} };
             act.Click += delegate {
                 string k = key.Text.Trim();
                 // Anything shorter than 20 characters after trimming is rejected without
@@ -538,7 +538,7 @@ partial class MainForm : Form {
                         // Fewer than 8 characters is treated as no code yet. Starting the launcher
                         // once should write the file, and it is re-read once after 1.5 s.
                         if (c.Length < 8) { adb.Shell("am start -n " + PKG + "/.MainActivity"); Thread.Sleep(1500); c = adb.Shell("cat /sdcard/DraraDex/device_code.txt 2>/dev/null").Trim(); }
-                        dev[0] = c;
+                        devCode[0] = c;
                         Ui(dlg, delegate () { code.Text = "Код устройства: " + (c.Length >= 8 ? c : "лаунчер не установлен — сначала «Установить»"); });
                     }
                 } catch (Exception ex) { Ui(dlg, delegate () { code.Text = "Код устройства: нет связи (" + ex.Message + ")"; }); }
@@ -563,10 +563,10 @@ partial class MainForm : Form {
             Log(r.Contains("Success") ? "DraraDex Лаунчер удалён." : "Удаление: " + r);
         } else Log("DraraDex Лаунчер не был установлен.");
         // Both Android Auto clients are removed if present, whichever one Install put there.
-        foreach (string rm in new string[] { AA_DRARADEX, AA_LEGACY }) {
-            if (adb.Shell("pm list packages " + rm).Contains(rm)) {
-                string ra = adb.Shell("pm uninstall " + rm);
-                string lab = rm == AA_DRARADEX ? "DraraDex Auto" : "HeadUnit Revived";
+        foreach (string aaPkg in new string[] { AA_DRARADEX, AA_LEGACY }) {
+            if (adb.Shell("pm list packages " + aaPkg).Contains(aaPkg)) {
+                string ra = adb.Shell("pm uninstall " + aaPkg);
+                string lab = aaPkg == AA_DRARADEX ? "DraraDex Auto" : "HeadUnit Revived";
                 Log(ra.Contains("Success") ? "Android Auto (" + lab + ") удалён." : "Android Auto (" + lab + "): " + ra);
             }
         }
