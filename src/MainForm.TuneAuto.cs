@@ -24,7 +24,7 @@ namespace IxvoTro
             int res = 2, fps = 30, dpi = 160;
             if (rep.Contains("res="))
             {
-                res = Int(rep, "res", 2); fps = Int(rep, "fps", 30); dpi = Int(rep, "dpi", 160);
+                res = Int(rep, "res", res); fps = Int(rep, "fps", fps); dpi = Int(rep, "dpi", dpi);
                 Log("  декодер: 480p " + Val(rep, "fps480") + " к/с, 720p " + Val(rep, "fps720")
                     + " к/с, 1080p " + Val(rep, "fps1080") + " к/с");
             }
