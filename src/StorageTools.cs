@@ -12,7 +12,7 @@ namespace IxvoTro
     {
         // ---------------------------------------------------------------- df
 
-        // Android (toybox), строка-раздел:
+        // Android (toolbox), строка-раздел:
         //   /dev/block/dm-57: 1327100K total, 1008064K used, 318380K available (block size 4096)
         // Числа бывают с суффиксом K, M, G или T; df из комплекта busybox — в блоках по 1 КБ.
         private static readonly Regex DfToolbox =
